@@ -1,0 +1,48 @@
+namespace brabevex.SpiMaster {
+    internal class FlashManufacturerInfo {
+        public FlashManufacturerInfo(byte id, string name, FlashDeviceInfo[] devices) {
+            Id = id;
+            Name = name;
+            Devices = devices;
+        }
+
+        /// <summary>
+        /// Returns the first device whose Id is a prefix of id, or null. Table order therefore
+        /// matters: a shorter Id placed before a longer one with the same start will win.
+        /// </summary>
+        public FlashDeviceInfo SearchDevice(byte[] id) {
+            foreach (var device in Devices) {
+                if (device.Id.Length <= id.Length) {
+                    var candidate = true;
+                    for (var i = 0; i < device.Id.Length; i++) {
+                        if (device.Id[i] != id[i]) {
+                            candidate = false;
+                            // AddressLength is set only when a comparison fails, and it is left
+                            // unchanged when the first entry matches. It is shared by the whole
+                            // maker, so a later search can overwrite it.
+                            AddressLength = 3;
+
+                            // This reads id[1], so an id of one byte throws here when a compared
+                            // entry fails to match.
+                            if ((id[0] == 0x02 && id[1] == 0x18) || (id[0] == 0x02 && id[1] == 0x19)) {
+                                AddressLength = 4;
+                            }
+                            break;
+                        }
+                    }
+
+                    if (candidate) {
+                        return device;
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        public readonly byte Id;
+        public readonly string Name;
+        public readonly FlashDeviceInfo[] Devices;
+        public int AddressLength { get; private set; }
+    }
+}
