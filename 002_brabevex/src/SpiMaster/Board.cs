@@ -743,7 +743,7 @@ namespace brabevex.SpiMaster
         {
             get
             {
-                ReplyMessage rx_msg = SendReceiveMessage(Command.GET_USER_FRIENDLY_SERIAL_NUMBER, new byte[0], 4);
+                ReplyMessage rx_msg = SendReceiveMessage(Command.GET_BRABEVEX_SNR, new byte[0], 4);
                 return rx_msg.GetData_32(0);
             }
             set
@@ -756,7 +756,7 @@ namespace brabevex.SpiMaster
                 data[1] = (byte)(value >> 8);
                 data[2] = (byte)(value >> 16);
                 data[3] = (byte)(value >> 24);
-                SendReceiveMessage(Command.SET_USER_FRIENDLY_SERIAL_NUMBER, data, 0);
+                SendReceiveMessage(Command.SET_BRABEVEX_SNR, data, 0);
             }
         }
 

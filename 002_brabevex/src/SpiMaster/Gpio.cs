@@ -65,7 +65,7 @@ namespace brabevex.SpiMaster
 
             info = new EventArgs();
             info.Error = msg.m_error;
-            if (msg.m_cmd == Command.EVENT_GPIO_INPUT_REPORT && msg.m_error == Error.NONE)
+            if (msg.m_cmd == Command.EVENT_GPIO_INPUT_REPORT && msg.m_error == ErrorCode.OK)
             {
                 level = new Level[Count];
                 lock (m_event_lock)
@@ -93,7 +93,7 @@ namespace brabevex.SpiMaster
         {
             Board.ReplyMessage reply;
 
-            reply = m_board.SendReceiveMessage(Command.GET_GPIO_INFOS, new byte[0], 1, int.MaxValue);
+            reply = m_board.SendReceiveMessage(Command.GET_GPIO_INFO, new byte[0], 1, int.MaxValue);
             m_allowed_directions = new AllowedDirection[reply.m_data[0]];
             if ((reply.m_data.Length - 1) != m_allowed_directions.Length)
             {
@@ -358,7 +358,7 @@ namespace brabevex.SpiMaster
                 parameters = new byte[1];
                 if (value) parameters[0] = 1;
                 else parameters[0] = 0;
-                m_board.SendReceiveMessage(Command.GET_GPIO_INPUT_REPORTING, parameters, 0);
+                m_board.SendReceiveMessage(Command.SET_GPIO_INPUT_REPORTING, parameters, 0);
             }
         }
 

@@ -72,6 +72,12 @@ namespace brabevex.SpiMaster {
             MSB_FIRST = 0, // MSB is transmitted/received first
             LSB_FIRST = 1 // LSB is transmitted/received first.
         }
+        /// <summary>
+        /// SPI modes for the callers that drive a device protocol themselves.
+        /// </summary>
+        public static class OperationMode {
+            public const byte UserControlled = 0; // SPI mode 0, as SPI flash chips use.
+        }
         // Info parameters.
         private uint[] m_spi_allowed_bitrates;
         private readonly Board m_board;
@@ -316,7 +322,7 @@ namespace brabevex.SpiMaster {
                     throw new ArgumentException( "The argument does not match the number of GPIOs." );
                 // Check for correct use of chip select only pins.
                 for ( int i = 0; i < value.Length; ++i )
-                    if ( value[i] && this.m_board.Gpio.AllowedDirections[i] == Gpio.Directions.INPUT_ONLY )
+                    if ( value[i] && this.m_board.Gpio.AllowedDirections[i] == Gpio.AllowedDirection.INPUT )
                         throw new ArgumentException( "This GPIO cannot be used as chip select." );
                 // The current configuration is read first so that existing idle levels in byte 1
                 // can be kept.
@@ -332,7 +338,7 @@ namespace brabevex.SpiMaster {
                 data[1] = (byte)( reply.m_data[1] & data[0] );
                 this.m_board.SendReceiveMessage( Command.SET_SPI_CS_CONFIG, data, 0 );
                 // Request new direction settings.
-                Gpio.Directions[] directions = this.m_board.Gpio.Directions;
+                Gpio.Direction[] directions = this.m_board.Gpio.Directions;
             }
         }
         /// <summary>
