@@ -39,7 +39,7 @@ namespace BrabevexResponseExtension
 
             // Each pin owns two button indices: high gives 2*pin, low gives 2*pin+1. Pin 3 high is
             // button 6, pin 3 low is button 7.
-            if (e.Level == brabevex.SpiMaster.Gpio.Level.High)
+            if (e.Level == brabevex.SpiMaster.Gpio.Level.HIGH)
                 info.buttonIndex = (uint)(e.Pin * 2);
             else
                 info.buttonIndex = (uint)(e.Pin * 2 + 1);
