@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Threading;
 using brabevex.Stubs;
 using Xunit;
 
@@ -24,6 +26,25 @@ namespace brabevex.Tests
         public void Dispose()
         {
             Device.Dispose();
+        }
+
+        /// <summary>
+        /// Sets every outside input level low, so a test starts from the power-on levels.
+        /// </summary>
+        public void ReleaseInputs()
+        {
+            for (int pin = 0; pin < SpiMasterDevice.PIN_COUNT; pin++) Device.SetInput(pin, false);
+        }
+
+        public static bool WaitUntil(Func<bool> condition, int timeout_ms)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeout_ms) return false;
+                Thread.Sleep(5);
+            }
+            return true;
         }
     }
 
