@@ -38,8 +38,7 @@ namespace brabevex.Stubs
         const int DIRECTION_INPUT = 0;
         static readonly uint[] BITRATES = { 140625, 281250, 562500, 1125000, 2250000, 4500000, 9000000, 18000000 };
 
-        // The flash chip: Macronix MX25L1005C, 128 KiB in 256-byte pages and 64 KiB blocks.
-        static readonly byte[] FLASH_JEDEC_ID = { 0xC2, 0x20, 0x11 };
+        // The flash chip: 128 KiB in 256-byte pages and 64 KiB blocks.
         const int FLASH_SIZE = 0x20000;
         const int FLASH_PAGE_SIZE = 0x100;
         const int FLASH_BLOCK_SIZE = 0x10000;
@@ -102,6 +101,7 @@ namespace brabevex.Stubs
             ProductId = "SPI";
             FirmwareVersion = new Version(0, 15);
             SerialNumber = 0x00005350494D0001;
+            FlashId = new byte[] { 0xC2, 0x20, 0x11 };
             for (int i = 0; i < m_flash.Length; i++) m_flash[i] = 0xFF;
             PowerOn();
         }
@@ -109,6 +109,11 @@ namespace brabevex.Stubs
         public string ProductId { get; set; }
         public Version FirmwareVersion { get; set; }
         public ulong SerialNumber { get; set; }
+
+        /// <summary>
+        /// The JEDEC id the flash chip answers to 0x9F; C2 20 11 is a Macronix MX25L1005C.
+        /// </summary>
+        public byte[] FlashId { get; set; }
 
         /// <summary>
         /// Raised with one line for each command received from a client.
@@ -595,7 +600,7 @@ namespace brabevex.Stubs
             switch (m_flash_cmd)
             {
                 case 0x9F:
-                    return pos <= FLASH_JEDEC_ID.Length ? FLASH_JEDEC_ID[pos - 1] : (byte)0xFF;
+                    return pos <= FlashId.Length ? FlashId[pos - 1] : (byte)0xFF;
                 case 0x05:
                     return (byte)(m_flash_wel ? 0x02 : 0x00);
                 case 0x03:
