@@ -91,7 +91,7 @@ namespace brabevex.SpiStudio
         {
             if (LastGpioIndex >= 1 && LastGpioIndex <= 8)
             {
-                m_gpio_pins[LastGpioIndex - 1].SetDirection(Gpio.Direction.Output);
+                m_gpio_pins[LastGpioIndex - 1].SetDirection((int)Gpio.Direction.OUTPUT_PUSH_PULL);
             }
         }
 
@@ -106,7 +106,7 @@ namespace brabevex.SpiStudio
 
             // Changes on input pins come from the device itself, so they are not written back as
             // outputs.
-            if (gpio.Direction == Gpio.Direction.Input)
+            if (gpio.Direction == Gpio.Direction.INPUT)
             {
                 return;
             }
@@ -127,7 +127,7 @@ namespace brabevex.SpiStudio
             m_gpio.SetDirection(gpio.Pin - 1, gpio.Direction);
             // After switching to output or pulled-up, the displayed level is taken from the
             // device's output latch so the control matches the hardware.
-            if (gpio.Direction == Gpio.Direction.Output || gpio.Direction == Gpio.Direction.PulledUp)
+            if (gpio.Direction == Gpio.Direction.OUTPUT_PUSH_PULL || gpio.Direction == Gpio.Direction.OUTPUT_OPEN_DRAIN)
             {
                 gpio.Level = m_gpio.Outputs[gpio.Pin - 1];
             }
@@ -162,11 +162,11 @@ namespace brabevex.SpiStudio
                 {
                     m_gpio_pins[i].AllowedDirection = m_gpio.AllowedDirections[i];
                     m_gpio_pins[i].Direction = directions[i];
-                    if (directions[i] == Gpio.Direction.Input)
+                    if (directions[i] == Gpio.Direction.INPUT)
                     {
                         m_gpio_pins[i].Level = inputs[i];
                     }
-                    else  // Gpio.Direction.Output || Gpio.Direction.PulledUp
+                    else  // Gpio.Direction.OUTPUT_PUSH_PULL || Gpio.Direction.OUTPUT_OPEN_DRAIN
                     {
                         m_gpio_pins[i].Level = outputs[i];
                     }
@@ -223,7 +223,7 @@ namespace brabevex.SpiStudio
             {
                 // Only input pins take reported levels; output and pulled-up pins keep the user's
                 // setting.
-                if (m_gpio_pins[i].Direction == Gpio.Direction.Input)
+                if (m_gpio_pins[i].Direction == Gpio.Direction.INPUT)
                 {
                     m_gpio_pins[i].Level = data[i];
                 }

@@ -12,7 +12,7 @@ using System.Reflection;
 using Microsoft.Win32;
 
 using brabevex.SpiMaster;
-using brabevex.SpiMaster.MessageProcessor;
+using static brabevex.SpiMaster.MessageProcessor;
 
 namespace brabevex.SpiStudio
 {
@@ -102,7 +102,7 @@ namespace brabevex.SpiStudio
         /// Raises the <see cref="E:System.Windows.FrameworkElement.Initialized" /> event. This method is invoked whenever <see cref="P:System.Windows.FrameworkElement.IsInitialized" /> is set to true internally.
         /// </summary>
         /// <param name="e">The <see cref="T:System.Windows.RoutedEventArgs" /> that contains the event data.</param>
-        protected override void OnInitialized(EventArgs e)
+        protected override void OnInitialized(System.EventArgs e)
         {
             base.OnInitialized(e);
             // Opens the board for whatever interface is preselected, with a null event argument.
@@ -114,7 +114,7 @@ namespace brabevex.SpiStudio
         /// Raises the <see cref="E:System.Windows.Window.Closed" /> event.
         /// </summary>
         /// <param name="e">A <see cref="T:System.EventArgs" /> that contains the event data.</param>
-        protected override void OnClosed(EventArgs e)
+        protected override void OnClosed(System.EventArgs e)
         {
             // The board is disposed after the window closes so its port is released.
             base.OnClosed(e);
@@ -304,6 +304,9 @@ namespace brabevex.SpiStudio
             try
             {
                 LoadConfiguration();
+                m_gpio.InitConfig();
+                m_spi.InitConfig();
+                m_spi_flash.InitConfig();
             }
             catch (Exception ex)
             {
@@ -494,7 +497,7 @@ namespace brabevex.SpiStudio
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">The <see cref="System.EventArgs" /> instance containing the event data.</param>
-        private void TimerTick(object sender, EventArgs e)
+        private void TimerTick(object sender, System.EventArgs e)
         {
             // Update Flasher Status
             string status = "Idle";

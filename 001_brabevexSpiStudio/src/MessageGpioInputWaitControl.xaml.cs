@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using brabevex.SpiMaster;
-using brabevex.SpiMaster.MessageProcessor;
+using static brabevex.SpiMaster.MessageProcessor;
 
 namespace brabevex.SpiStudio
 {
@@ -39,6 +39,33 @@ namespace brabevex.SpiStudio
             m_labels.Add(m_lbl_gpio_6);
             m_labels.Add(m_lbl_gpio_7);
             m_labels.Add(m_lbl_gpio_8);
+
+            // GpioLevel i and Message.Levels[i] stay joined: a level chosen in the control is
+            // written to the message.
+            for (int i = 0; i < m_gpios.Count; i++)
+            {
+                System.ComponentModel.DependencyPropertyDescriptor.FromProperty(GpioLevel.LevelProperty, typeof(GpioLevel)).AddValueChanged(m_gpios[i], LevelChangedHandler);
+            }
+        }
+
+        private void LevelChangedHandler(object sender, System.EventArgs e)
+        {
+            int i = m_gpios.IndexOf((GpioLevel)sender);
+            if (Message.Levels != null && i < Message.Levels.Length)
+            {
+                Message.Levels[i] = m_gpios[i].Level;
+            }
+        }
+
+        /// <summary>
+        /// Shows the message's levels in the GpioLevel controls.
+        /// </summary>
+        private void ShowLevels()
+        {
+            for (int i = 0; i < Message.Levels.Length && i < m_gpios.Count; i++)
+            {
+                m_gpios[i].Level = Message.Levels[i];
+            }
         }
 
         /// <summary>
@@ -81,7 +108,7 @@ namespace brabevex.SpiStudio
                         m_gpios[i].Visibility = Visibility.Visible;
                         m_labels[i].Visibility = Visibility.Visible;
                         // Only input pins can be edited, since the message waits on input levels.
-                        if (dirs[i] == Gpio.Direction.Input)
+                        if (dirs[i] == Gpio.Direction.INPUT)
                         {
                             m_gpios[i].IsEnabled = true;
                         }
@@ -103,7 +130,7 @@ namespace brabevex.SpiStudio
                 {
                     Message.Levels = new Gpio.Level[m_gpio_cnt];
                 }
-
+                ShowLevels();
 
             }
         }
@@ -141,7 +168,7 @@ namespace brabevex.SpiStudio
             {
                 msg.Levels = new Gpio.Level[control.m_gpio_cnt];
             }
-
+            control.ShowLevels();
         }
 
 

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using brabevex.SpiMaster.MessageProcessor;
+using static brabevex.SpiMaster.MessageProcessor;
 
 namespace brabevex.SpiStudio
 {
@@ -33,6 +33,33 @@ namespace brabevex.SpiStudio
 			m_labels.Add(this.m_lbl_gpio_6);
 			m_labels.Add(this.m_lbl_gpio_7);
 			m_labels.Add(this.m_lbl_gpio_8);
+
+			// GpioLevel i and Message.Levels[i] stay joined: a level chosen in the control is
+			// written to the message.
+			for (int i = 0; i < m_gpios.Count; i++)
+			{
+				System.ComponentModel.DependencyPropertyDescriptor.FromProperty(GpioLevel.LevelProperty, typeof(GpioLevel)).AddValueChanged(m_gpios[i], this.LevelChangedHandler);
+			}
+		}
+
+		private void LevelChangedHandler(object sender, System.EventArgs e)
+		{
+			int i = m_gpios.IndexOf((GpioLevel)sender);
+			if (this.Message.Levels != null && i < this.Message.Levels.Length)
+			{
+				this.Message.Levels[i] = m_gpios[i].Level;
+			}
+		}
+
+		/// <summary>
+		/// Shows the message's levels in the GpioLevel controls.
+		/// </summary>
+		private void ShowLevels()
+		{
+			for (int i = 0; i < this.Message.Levels.Length && i < m_gpios.Count; i++)
+			{
+				m_gpios[i].Level = this.Message.Levels[i];
+			}
 		}
 
 		public brabevex.SpiMaster.Gpio Gpio
@@ -61,7 +88,7 @@ namespace brabevex.SpiStudio
 
 						// Directions is read only for indices below Count, so it must hold at
 						// least Count entries.
-						if (dir[i] == brabevex.SpiMaster.Gpio.Direction.Input)
+						if (dir[i] == brabevex.SpiMaster.Gpio.Direction.INPUT)
 						{
 							m_gpios[i].IsEnabled = false;
 						}
@@ -85,6 +112,7 @@ namespace brabevex.SpiStudio
 				{
 					this.Message.Levels = new brabevex.SpiMaster.Gpio.Level[m_gpio_cnt];
 				}
+				ShowLevels();
 			}
 		}
 
@@ -124,6 +152,7 @@ namespace brabevex.SpiStudio
 			{
 				msg.Levels = new brabevex.SpiMaster.Gpio.Level[control.m_gpio_cnt];
 			}
+			control.ShowLevels();
 		}
 	}
 }

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using brabevex.SpiMaster.MessageProcessor;
+using static brabevex.SpiMaster.MessageProcessor;
 
 namespace brabevex.SpiStudio
 {

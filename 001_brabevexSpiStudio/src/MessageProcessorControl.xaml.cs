@@ -197,7 +197,7 @@ namespace brabevex.SpiStudio
 
             for (int i = 0; i < levels.Length; i++)
             {
-                if (chip_select[i] && levels[i] == Gpio.Level.High)
+                if (chip_select[i] && levels[i] == Gpio.Level.HIGH)
                 {
                     chip_select_idle[i] = true;
                 }
@@ -223,7 +223,7 @@ namespace brabevex.SpiStudio
             {
                 // Inputs cannot drive a chip select, so those bits are cleared. Unused pins keep
                 // their bit.
-                if (msg.ChipSelect[i] && dirs[i] == Gpio.Direction.Input)
+                if (msg.ChipSelect[i] && dirs[i] == Gpio.Direction.INPUT)
                 {
                     msg.ChipSelect[i] = false;
                     is_modified = true;
@@ -251,7 +251,7 @@ namespace brabevex.SpiStudio
 
             for (int i = 0; i < msg.ChipSelect.Length; i++)
             {
-                if (msg.ChipSelect[i] && dirs[i] == Gpio.Direction.Input)
+                if (msg.ChipSelect[i] && dirs[i] == Gpio.Direction.INPUT)
                 {
                     msg.ChipSelect[i] = false;
                     is_modified = true;
@@ -280,9 +280,9 @@ namespace brabevex.SpiStudio
             {
                 // Only pins set as inputs are reset to NoChange here. Unused pins keep their
                 // requested level.
-                if (msg.Levels[i] != Gpio.Level.NoChange && dirs[i] == Gpio.Direction.Input)
+                if (msg.Levels[i] != Gpio.Level.DONT_CARE && dirs[i] == Gpio.Direction.INPUT)
                 {
-                    msg.Levels[i] = Gpio.Level.NoChange;
+                    msg.Levels[i] = Gpio.Level.DONT_CARE;
                     is_modified = true;
                 }
             }
@@ -309,11 +309,11 @@ namespace brabevex.SpiStudio
             {
                 // This check is stricter than the output check. A wait condition survives only on
                 // pins whose direction is Input. Unused and Output pins both lose it.
-                if (msg.Levels[i] != Gpio.Level.NoChange)
+                if (msg.Levels[i] != Gpio.Level.DONT_CARE)
                 {
-                    if (dirs[i] == Gpio.Direction.Unused || dirs[i] == Gpio.Direction.Output)
+                    if (dirs[i] == Gpio.Direction.OUTPUT_OPEN_DRAIN || dirs[i] == Gpio.Direction.OUTPUT_PUSH_PULL)
                     {
-                        msg.Levels[i] = Gpio.Level.NoChange;
+                        msg.Levels[i] = Gpio.Level.DONT_CARE;
                         is_modified = true;
                     }
                 }

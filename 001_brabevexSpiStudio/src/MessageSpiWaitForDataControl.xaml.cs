@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using brabevex.SpiMaster;
-using brabevex.SpiMaster.MessageProcessor;
+using static brabevex.SpiMaster.MessageProcessor;
 
 namespace brabevex.SpiStudio
 {
@@ -49,7 +49,7 @@ namespace brabevex.SpiStudio
                     // Only non-input pins are listed, so the list position is not the pin number.
                     // That is why the handler parses the number out of the "Pin n" text instead of
                     // using the index.
-                    if (directions[i] != Gpio.Direction.Input) m_cmb_chip_select.Items.Add(string.Format("Pin {0}", i + 1));
+                    if (directions[i] != Gpio.Direction.INPUT) m_cmb_chip_select.Items.Add(string.Format("Pin {0}", i + 1));
                 }
                 // If the earlier pin is now an input or gone, the selection falls back to "None".
                 if (m_cmb_chip_select.Items.Contains(sel_item)) m_cmb_chip_select.SelectedValue = sel_item;
@@ -64,8 +64,8 @@ namespace brabevex.SpiStudio
         {
             // Index 0 is "MSB first" and anything else is "LSB first", matching the XAML item
             // order.
-            if (m_cmb_bit_order.SelectedIndex == 0) Message.BitOrder = SpiMaster.SpiMaster.BitOrder.MSBFirst;
-            else Message.BitOrder = SpiMaster.SpiMaster.BitOrder.LSBFirst;
+            if (m_cmb_bit_order.SelectedIndex == 0) Message.BitOrder = SpiMaster.SpiMaster.BitOrder.MSB_FIRST;
+            else Message.BitOrder = SpiMaster.SpiMaster.BitOrder.LSB_FIRST;
         }
 
         /// <summary>Handles the SelectionChanged event of the m_cmb_chip_select control.</summary>
@@ -115,7 +115,7 @@ namespace brabevex.SpiStudio
             MessageSpiWaitForData message = (MessageSpiWaitForData)e.NewValue;
             bool chip_selected = false;
             // Any order other than MSBFirst maps to the second item.
-            if (message.BitOrder == SpiMaster.SpiMaster.BitOrder.MSBFirst) ctrl.m_cmb_bit_order.SelectedIndex = 0;
+            if (message.BitOrder == SpiMaster.SpiMaster.BitOrder.MSB_FIRST) ctrl.m_cmb_bit_order.SelectedIndex = 0;
             else ctrl.m_cmb_bit_order.SelectedIndex = 1;
             // A null array or one sized for another pin count is replaced with all false, so
             // indexing always matches the current board.

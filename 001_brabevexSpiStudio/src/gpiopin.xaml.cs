@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using brabevex.SpiMaster;
-using brabevex.SpiMaster.Gpio;
+using static brabevex.SpiMaster.Gpio;
 
 namespace brabevex.SpiStudio
 {
@@ -17,7 +17,7 @@ namespace brabevex.SpiStudio
             InitializeComponent();
         }
 
-        protected override void OnInitialized(EventArgs e)
+        protected override void OnInitialized(System.EventArgs e)
         {
             base.OnInitialized(e);
             // Selecting index 0 here raises SelectionChanged, so Direction becomes Input and,
@@ -30,17 +30,17 @@ namespace brabevex.SpiStudio
         private void m_cmb_direction_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Item order matters: index 0 is Input, 1 is Output, and any other index is treated as
-            // Pwm.
+            // open drain.
             if (m_cmb_direction.SelectedIndex == 0)
-                Direction = Direction.Input;
+                Direction = Direction.INPUT;
             else if (m_cmb_direction.SelectedIndex == 1)
-                Direction = Direction.Output;
+                Direction = Direction.OUTPUT_PUSH_PULL;
             else
-                Direction = Direction.Pwm;
+                Direction = Direction.OUTPUT_OPEN_DRAIN;
 
             // A level has no meaning for an input pin, so the level box is usable only for Output
-            // and Pwm.
-            if (Direction == Direction.Input)
+            // and open drain.
+            if (Direction == Direction.INPUT)
             {
                 m_cmb_level.IsEnabled = false;
             }
@@ -57,9 +57,9 @@ namespace brabevex.SpiStudio
         private void m_cmb_level_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (m_cmb_level.SelectedIndex == 0)
-                Level = Level.High;
+                Level = Level.HIGH;
             else
-                Level = Level.Low;
+                Level = Level.LOW;
         }
 
         #region Pin
@@ -89,27 +89,27 @@ namespace brabevex.SpiStudio
 
         public static readonly DependencyProperty AllowedDirectionProperty =
                                     DependencyProperty.Register("AllowedDirection", typeof(AllowedDirection), typeof(GpioPin),
-                                            new FrameworkPropertyMetadata(AllowedDirection.InputOutput, OnAllowedDirectionPropertyChanged));
+                                            new FrameworkPropertyMetadata(AllowedDirection.INPUT_OUTPUT, OnAllowedDirectionPropertyChanged));
 
         /// <summary>
         /// The default InputOutput never triggers this callback, so the direction box stays enabled
         /// until another value is set. Input and Output force the direction and lock the box, so
-        /// the user cannot pick Pwm.
+        /// the user cannot pick open drain.
         /// </summary>
         private static void OnAllowedDirectionPropertyChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             GpioPin pin = (GpioPin)source;
             switch ((AllowedDirection)e.NewValue)
             {
-                case AllowedDirection.Input:
-                    pin.Direction = Direction.Input;
+                case AllowedDirection.INPUT:
+                    pin.Direction = Direction.INPUT;
                     pin.m_cmb_direction.IsEnabled = false;
                     break;
-                case AllowedDirection.InputOutput:
+                case AllowedDirection.INPUT_OUTPUT:
                     pin.m_cmb_direction.IsEnabled = true;
                     break;
-                case AllowedDirection.Output:
-                    pin.Direction = Direction.Output;
+                case AllowedDirection.OUTPUT:
+                    pin.Direction = Direction.OUTPUT_PUSH_PULL;
                     pin.m_cmb_direction.IsEnabled = false;
                     break;
             }
@@ -134,7 +134,7 @@ namespace brabevex.SpiStudio
 
         public static readonly DependencyProperty DirectionProperty =
                                     DependencyProperty.Register("Direction", typeof(Direction), typeof(GpioPin),
-                                            new FrameworkPropertyMetadata(Direction.Input, OnDirectionPropertyChanged));
+                                            new FrameworkPropertyMetadata(Direction.INPUT, OnDirectionPropertyChanged));
         /// <summary>
         /// Setting SelectedIndex raises SelectionChanged, which writes the same Direction back.
         /// Because the value does not change, this callback does not run again, so the round trip
@@ -143,11 +143,11 @@ namespace brabevex.SpiStudio
         private static void OnDirectionPropertyChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             GpioPin pin = (GpioPin)source;
-            if ((Direction)e.NewValue == Direction.Input)
+            if ((Direction)e.NewValue == Direction.INPUT)
             {
                 pin.m_cmb_direction.SelectedIndex = 0;
             }
-            else if ((Direction)e.NewValue == Direction.Output)
+            else if ((Direction)e.NewValue == Direction.OUTPUT_PUSH_PULL)
             {
                 pin.m_cmb_direction.SelectedIndex = 1;
             }
@@ -176,7 +176,7 @@ namespace brabevex.SpiStudio
         private static void OnLevelPropertyChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
             GpioPin pin = (GpioPin)source;
-            if ((Level)e.NewValue == Level.High)
+            if ((Level)e.NewValue == Level.HIGH)
             {
                 pin.m_cmb_level.SelectedIndex = 0;
             }
@@ -187,15 +187,15 @@ namespace brabevex.SpiStudio
         }
 
         /// <summary>
-        /// Off has no entry in the level box, so it is stored as High. Because of this, Level never
-        /// holds Off.
+        /// DONT_CARE has no entry in the level box, so it is stored as HIGH. Because of this, Level
+        /// never holds DONT_CARE.
         /// </summary>
         private static object OnLevelCoereValue(DependencyObject source, object value)
         {
             Gpio.Level level = (Gpio.Level)value;
 
-            if (level == Level.Off)
-                level = Level.High;
+            if (level == Level.DONT_CARE)
+                level = Level.HIGH;
 
             return level;
         }

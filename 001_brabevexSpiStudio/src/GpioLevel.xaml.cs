@@ -1,0 +1,45 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using brabevex.SpiMaster;
+
+namespace brabevex.SpiStudio
+{
+    /// <summary>
+    /// Interaction logic for GpioLevel.xaml: one pin's level in a message, no change, high or low.
+    /// </summary>
+    public partial class GpioLevel : UserControl
+    {
+        public GpioLevel()
+        {
+            InitializeComponent();
+            m_cmb_level.SelectedIndex = 0;
+        }
+
+        /// <summary>
+        /// The item order matches the values of Gpio.Level: DONT_CARE, HIGH, LOW.
+        /// </summary>
+        private void m_cmb_level_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            Level = (Gpio.Level)m_cmb_level.SelectedIndex;
+        }
+
+        #region Level
+        public Gpio.Level Level
+        {
+            get { return (Gpio.Level)GetValue(LevelProperty); }
+            set { SetValue(LevelProperty, value); }
+        }
+
+        public static readonly DependencyProperty LevelProperty =
+                                    DependencyProperty.Register("Level", typeof(Gpio.Level), typeof(GpioLevel),
+                                            new FrameworkPropertyMetadata(Gpio.Level.DONT_CARE, OnLevelPropertyChanged));
+
+        private static void OnLevelPropertyChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)
+        {
+            GpioLevel level = (GpioLevel)source;
+            level.m_cmb_level.SelectedIndex = (int)(Gpio.Level)e.NewValue;
+        }
+        #endregion
+    }
+}
