@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -22,6 +25,37 @@ namespace brabevex.SpiStudio
         private void m_cmb_level_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             Level = (Gpio.Level)m_cmb_level.SelectedIndex;
+        }
+
+        /// <summary>
+        /// Joins controls[i] to levels()[i], the array of the message being edited: a level chosen
+        /// in a control is written to that array.
+        /// </summary>
+        internal static void Join(List<GpioLevel> controls, Func<Gpio.Level[]> levels)
+        {
+            for (int i = 0; i < controls.Count; i++)
+            {
+                int pin = i;
+                DependencyPropertyDescriptor.FromProperty(LevelProperty, typeof(GpioLevel)).AddValueChanged(controls[pin], (sender, e) =>
+                {
+                    Gpio.Level[] target = levels();
+                    if (target != null && pin < target.Length)
+                    {
+                        target[pin] = controls[pin].Level;
+                    }
+                });
+            }
+        }
+
+        /// <summary>
+        /// Shows levels[i] in controls[i].
+        /// </summary>
+        internal static void Show(List<GpioLevel> controls, Gpio.Level[] levels)
+        {
+            for (int i = 0; i < levels.Length && i < controls.Count; i++)
+            {
+                controls[i].Level = levels[i];
+            }
         }
 
         #region Level

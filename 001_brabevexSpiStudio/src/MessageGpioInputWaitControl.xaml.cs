@@ -42,30 +42,7 @@ namespace brabevex.SpiStudio
 
             // GpioLevel i and Message.Levels[i] stay joined: a level chosen in the control is
             // written to the message.
-            for (int i = 0; i < m_gpios.Count; i++)
-            {
-                System.ComponentModel.DependencyPropertyDescriptor.FromProperty(GpioLevel.LevelProperty, typeof(GpioLevel)).AddValueChanged(m_gpios[i], LevelChangedHandler);
-            }
-        }
-
-        private void LevelChangedHandler(object sender, System.EventArgs e)
-        {
-            int i = m_gpios.IndexOf((GpioLevel)sender);
-            if (Message.Levels != null && i < Message.Levels.Length)
-            {
-                Message.Levels[i] = m_gpios[i].Level;
-            }
-        }
-
-        /// <summary>
-        /// Shows the message's levels in the GpioLevel controls.
-        /// </summary>
-        private void ShowLevels()
-        {
-            for (int i = 0; i < Message.Levels.Length && i < m_gpios.Count; i++)
-            {
-                m_gpios[i].Level = Message.Levels[i];
-            }
+            GpioLevel.Join(m_gpios, () => Message.Levels);
         }
 
         /// <summary>
@@ -130,7 +107,7 @@ namespace brabevex.SpiStudio
                 {
                     Message.Levels = new Gpio.Level[m_gpio_cnt];
                 }
-                ShowLevels();
+                GpioLevel.Show(m_gpios, Message.Levels);
 
             }
         }
@@ -168,7 +145,7 @@ namespace brabevex.SpiStudio
             {
                 msg.Levels = new Gpio.Level[control.m_gpio_cnt];
             }
-            control.ShowLevels();
+            GpioLevel.Show(control.m_gpios, msg.Levels);
         }
 
 

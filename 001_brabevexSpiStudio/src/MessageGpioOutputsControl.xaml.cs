@@ -36,30 +36,7 @@ namespace brabevex.SpiStudio
 
 			// GpioLevel i and Message.Levels[i] stay joined: a level chosen in the control is
 			// written to the message.
-			for (int i = 0; i < m_gpios.Count; i++)
-			{
-				System.ComponentModel.DependencyPropertyDescriptor.FromProperty(GpioLevel.LevelProperty, typeof(GpioLevel)).AddValueChanged(m_gpios[i], this.LevelChangedHandler);
-			}
-		}
-
-		private void LevelChangedHandler(object sender, System.EventArgs e)
-		{
-			int i = m_gpios.IndexOf((GpioLevel)sender);
-			if (this.Message.Levels != null && i < this.Message.Levels.Length)
-			{
-				this.Message.Levels[i] = m_gpios[i].Level;
-			}
-		}
-
-		/// <summary>
-		/// Shows the message's levels in the GpioLevel controls.
-		/// </summary>
-		private void ShowLevels()
-		{
-			for (int i = 0; i < this.Message.Levels.Length && i < m_gpios.Count; i++)
-			{
-				m_gpios[i].Level = this.Message.Levels[i];
-			}
+			GpioLevel.Join(m_gpios, () => this.Message.Levels);
 		}
 
 		public brabevex.SpiMaster.Gpio Gpio
@@ -112,7 +89,7 @@ namespace brabevex.SpiStudio
 				{
 					this.Message.Levels = new brabevex.SpiMaster.Gpio.Level[m_gpio_cnt];
 				}
-				ShowLevels();
+				GpioLevel.Show(m_gpios, this.Message.Levels);
 			}
 		}
 
@@ -152,7 +129,7 @@ namespace brabevex.SpiStudio
 			{
 				msg.Levels = new brabevex.SpiMaster.Gpio.Level[control.m_gpio_cnt];
 			}
-			control.ShowLevels();
+			GpioLevel.Show(control.m_gpios, msg.Levels);
 		}
 	}
 }
