@@ -303,6 +303,11 @@ namespace brabevex.Stubs
             return (ushort)(data[index] | (data[index + 1] << 8));
         }
 
+        static uint Get32(byte[] data, int index)
+        {
+            return (uint)(Get16(data, index) | (Get16(data, index + 2) << 16));
+        }
+
         static byte[] Le(ulong value, int count)
         {
             byte[] data = new byte[count];
@@ -369,7 +374,7 @@ namespace brabevex.Stubs
 
                     case SET_SNR:
                         Expect(p, 4);
-                        uint snr = (uint)(Get16(p, 0) | (Get16(p, 2) << 16));
+                        uint snr = Get32(p, 0);
                         if (snr == 0) throw new Refused(INVALID_ARGUMENT);
                         m_snr = snr;
                         return new byte[0];
@@ -435,7 +440,7 @@ namespace brabevex.Stubs
                         return new byte[] { m_spi_mode };
                     case SET_SPI_BITRATE:
                         Expect(p, 4);
-                        uint bitrate = (uint)(Get16(p, 0) | (Get16(p, 2) << 16));
+                        uint bitrate = Get32(p, 0);
                         if (Array.IndexOf(BITRATES, bitrate) < 0) throw new Refused(INVALID_ARGUMENT);
                         m_bitrate = bitrate;
                         return new byte[0];
