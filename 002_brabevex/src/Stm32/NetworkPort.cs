@@ -140,8 +140,8 @@ namespace brabevex.Stm32
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. If the client is no longer connected or EndRead fails, the
-        /// loop ends and is not restarted.
+        /// Runs on a thread-pool thread. If the client is no longer connected or EndRead fails (also
+        /// when Dispose has closed the stream), the loop ends and is not restarted.
         /// </summary>
         private void ReadCallback(IAsyncResult ar)
         {
@@ -162,7 +162,7 @@ namespace brabevex.Stm32
                 // re-arms only while Connected still reports true.
                 bytes_received = m_tcp_client.GetStream().EndRead(ar);
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
                 return;
             }
