@@ -24,7 +24,7 @@ namespace brabevex.SpiStudio
         #region Properties
 
         /// <summary>
-        /// SPI mode last selected (0..3).
+        /// SPI mode last selected or shown from the device (0..3).
         /// </summary>
         public byte LastMode
         {
@@ -33,7 +33,7 @@ namespace brabevex.SpiStudio
         }
 
         /// <summary>
-        /// Index of the bitrate last selected in the list of allowed bitrates.
+        /// Index of the bitrate last selected or shown from the device in the list of allowed bitrates.
         /// </summary>
         public Int32 LastBitrateIndex
         {
@@ -88,8 +88,8 @@ namespace brabevex.SpiStudio
                         m_cmb_bitrate.Items.Add(String.Format("{0} kHz", bitrates[i] / 1000.0));
                     }
 
-                    m_cmb_mode.SelectedIndex = m_spi_master.Mode;
-                    m_cmb_bitrate.SelectedIndex = Array.IndexOf(bitrates, m_spi_master.Bitrate);
+                    m_cmb_mode.SelectedIndex = LastMode = m_spi_master.Mode;
+                    m_cmb_bitrate.SelectedIndex = LastBitrateIndex = Array.IndexOf(bitrates, m_spi_master.Bitrate);
                 }
                 finally
                 {
