@@ -144,6 +144,10 @@ namespace brabevex.Tests
                 board.SpiMaster.WaitForData(new byte[] { 0xA0, 0x00 }, new byte[] { 0x00, 0x40 }, new byte[] { 0x00, 0x40 }, SpiMaster.SpiMaster.BitOrder.LSB_FIRST, FLASH, 50);
 
                 Assert.Throws<ArgumentException>(() => board.SpiMaster.WaitForData(status, new byte[1], write_enabled, MSB, FLASH, 50));
+                // The board's pattern fields hold 8 bytes each.
+                byte[] nine = new byte[9];
+                Assert.Throws<ArgumentException>(() => board.SpiMaster.WaitForData(nine, nine, nine, MSB, FLASH, 50));
+                Assert.Throws<ArgumentException>(() => board.SpiMaster.WaitForDataAsync(nine, nine, nine, MSB, FLASH, 50));
 
                 List<ErrorCode> results = new List<ErrorCode>();
                 board.SpiMaster.WaitForDataCompleted += (sender, args) => { lock (results) results.Add(args.Error); };
@@ -200,6 +204,24 @@ namespace brabevex.Tests
 
                 Assert.False(processor.Execute(new List<Message> { new MessagePause { Time = 1 } }));
                 Assert.Equal(new[] { "0/1", "0/-1" }, status.Take(2).ToArray());
+            }
+        }
+
+        [Fact]
+        public void ExecuteAfterACancelledRunGetsOnlyItsOwnCompletions()
+        {
+            using (Board board = new Board(StandIn.HOST))
+            {
+                bool cancel = true;
+                MessageProcessor processor = new MessageProcessor(board);
+                processor.ExecuteStatus += (sender, e) => e.Cancel = cancel;
+                Assert.False(processor.Execute(new List<Message> { new MessagePause { Time = 1 }, new MessageSpiDataTxRx { TxData = Pattern(3), ChipSelect = LOOPBACK } }));
+
+                // The board still runs the cancelled messages; their completions are not this run's.
+                cancel = false;
+                MessageSpiDataTxRx transfer = new MessageSpiDataTxRx { TxData = Pattern(5), ChipSelect = LOOPBACK };
+                Assert.True(processor.Execute(new List<Message> { transfer }));
+                Assert.Equal(Pattern(5), transfer.RxData);
             }
         }
 

@@ -726,6 +726,11 @@ namespace brabevex.SpiMaster
             m_messages = new List<Message>();
             m_messages_completed = 0;
 
+            // The board answers in the order it was sent commands, so this ping returns only after
+            // the completions still owed to an earlier, cancelled run. They pass before the
+            // handlers below are attached and cannot count towards this run.
+            this.m_board.Ping();
+
             // Handlers are attached per call and removed in the finally block. Concurrent Execute
             // calls on one processor would therefore share the counter and list.
             this.m_board.SpiMaster.TransferDataCompleted += new EventHandler<EventArgs>(SpiMaster_TransferDataCompleted);

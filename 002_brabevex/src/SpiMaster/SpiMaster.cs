@@ -682,6 +682,8 @@ namespace brabevex.SpiMaster {
                 throw new ArgumentException( "The expected data is not valid." );
             if ( rx_mask.Length != tx_data.Length )
                 throw new ArgumentException( "The mask for the expected data is not valid." );
+            if ( tx_data.Length > 8 )
+                throw new ArgumentException( "The data pattern cannot be longer than 8 bytes." );
             if ( chip_select.Length != this.m_board.Gpio.Count )
                 throw new ArgumentException( "The length of the \"chip_select\" parameter has to match the number of available GPIO pins." );
             // The fixed 28-byte layout is: byte 0 holds the chip-select flags, byte 1 the pattern
@@ -730,6 +732,8 @@ namespace brabevex.SpiMaster {
                 throw new ArgumentException( "The expected data is not valid." );
             if ( rx_mask.Length != tx_data.Length )
                 throw new ArgumentException( "The mask for the expected data is not valid." );
+            if ( tx_data.Length > 8 )
+                throw new ArgumentException( "The data pattern cannot be longer than 8 bytes." );
             if ( chip_select.Length != this.m_board.Gpio.Count )
                 throw new ArgumentException( "The length of the \"chip_select\" parameter has to match the number of available GPIO pins." );
             byte[] tx_buffer = new byte[28];
