@@ -160,6 +160,10 @@ namespace brabevex.Tests
 
                 flash.ChipErase();
                 Assert.Equal(Enumerable.Repeat((byte)0xFF, 32), Read(board, 0x100, 32));
+
+                // A cancelled erase did not finish, and says so.
+                flash.Progress += (sender, e) => e.Cancel = true;
+                Assert.Equal("The operation has been cancelled.", Assert.Throws<Exception>(() => flash.ChipErase()).Message);
             }
         }
     }

@@ -329,11 +329,12 @@ namespace brabevex.SpiMaster
 
         public string DetectFlashDevice()
         {
-            // m_msgs_read_first is not cleared here, so a repeated detection appends another read
-            // to it. Only its first message, [0], is used later.
+            // Every list built from the detected device starts empty, so a repeated detection
+            // leaves one read in each read list.
             m_msgs_erase.Clear();
             m_msgs_erase_bytes.Clear();
             m_msgs_read_all.Clear();
+            m_msgs_read_first.Clear();
 
             m_board.SpiMaster.Mode = SpiMaster.OperationMode.UserControlled;
 
@@ -367,12 +368,13 @@ namespace brabevex.SpiMaster
                 AddChipErase(m_msgs_erase);
                 AddWaitInProgress(m_msgs_erase, m_flash_device_info.TimeoutChipErase);
 
-                // For erasing the first 128 kB in 4 kB steps
+                // For erasing the first 128 kB in 4 kB steps. The table holds no block erase
+                // time, so each erase waits up to the chip erase time, its upper bound.
                 for (uint address = 0; address < 0x20000; address += 0x1000)
                 {
                     AddWriteEnable(m_msgs_erase_bytes);
                     AddByteErase(m_msgs_erase_bytes, address);
-                    AddWaitInProgress(m_msgs_erase_bytes, m_flash_device_info.TimeoutPageProgram);
+                    AddWaitInProgress(m_msgs_erase_bytes, m_flash_device_info.TimeoutChipErase);
                 }
 
                 // For reading all data in the device
@@ -509,11 +511,12 @@ namespace brabevex.SpiMaster
             Processor.ExecuteStatus += MessageProcessor_ExecuteStatus;
             try
             {
-                // If the message run reports failure, the comparison is skipped because the
-                // received data cannot be trusted.
+                // A run that was cancelled did not finish, so it is reported as a failure instead
+                // of returning as if it had succeeded.
                 if (!Processor.Execute(msgs))
                 {
-                    verify = false;
+                    LastExceptionText = "The operation has been cancelled.";
+                    throw new Exception("The operation has been cancelled.");
                 }
             }
             finally
