@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using brabevex.SpiMaster;
+using Microsoft.Win32;
 using Xunit;
 
 namespace brabevex.Tests
@@ -167,6 +171,53 @@ namespace brabevex.Tests
         public void AvailablePortsListsTheStandIn()
         {
             Assert.Contains(StandIn.HOST, Board.AvailablePorts);
+        }
+
+        [Fact]
+        public void ANetworkPortClosedByThePeerEndsItsReadLoopAndReportsItself()
+        {
+            // A second loopback address, since the stand-in holds 127.0.0.1:3030.
+            TcpListener peer = new TcpListener(IPAddress.Parse("127.0.0.2"), 3030);
+            peer.Start();
+            try
+            {
+                Type type = typeof(Board).Assembly.GetType("brabevex.Stm32.NetworkPort");
+                object port = Activator.CreateInstance(type, "127.0.0.2");
+                int events = 0;
+                EventHandler<System.EventArgs> counter = (sender, e) => Interlocked.Increment(ref events);
+                type.GetEvent("DataReceived").AddEventHandler(port, counter);
+
+                peer.AcceptTcpClient().Close();
+                Thread.Sleep(300);
+
+                Assert.InRange(events, 0, 1);
+                Assert.False((bool)type.GetProperty("IsOpen").GetValue(port));
+                ((IDisposable)port).Dispose();
+            }
+            finally
+            {
+                peer.Stop();
+            }
+        }
+
+        [Fact]
+        public void UsbPortNamesComeFromTheBracketsOfTheFriendlyNames()
+        {
+            // The USB ports are looked up in the registry (Mono keeps it in files); an id that no
+            // real device uses.
+            const string KEY = @"SYSTEM\CurrentControlSet\Enum\USB\VID_F00D&PID_BEEF";
+            RegistryKey key = Registry.LocalMachine.CreateSubKey(KEY + @"\1");
+            key.SetValue("FriendlyName", "Virtual COM Port (COM7)");
+            key.Close();
+            try
+            {
+                MethodInfo names = typeof(Board).Assembly.GetType("brabevex.Stm32.UsbCdcPorts").GetMethod("GetNameOfInstalledUsbCdcPorts");
+                Assert.Equal(new[] { "COM7" }, names.Invoke(null, new object[] { 0xF00Du, 0xBEEFu }) as List<string>);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(KEY);
+            }
         }
     }
 }

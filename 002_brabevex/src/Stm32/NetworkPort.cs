@@ -37,12 +37,12 @@ namespace brabevex.Stm32
         }
 
         /// <summary>
-        /// Only closes the client when it is still connected; the field is never set to null, so
-        /// IsOpen stays usable after disposal.
+        /// Closes the client also after the connection has dropped, so its socket is released; the
+        /// field is never set to null, so IsOpen stays usable after disposal.
         /// </summary>
         public override void Dispose()
         {
-            if (m_tcp_client != null && m_tcp_client.Connected)
+            if (m_tcp_client != null)
             {
                 m_tcp_client.Close();
             }
@@ -140,8 +140,9 @@ namespace brabevex.Stm32
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread. If the client is no longer connected or EndRead fails (also
-        /// when Dispose has closed the stream), the loop ends and is not restarted.
+        /// Runs on a thread-pool thread. If the client is no longer connected, EndRead fails (also
+        /// when Dispose has closed the stream) or the peer has closed the connection, the loop ends
+        /// and is not restarted.
         /// </summary>
         private void ReadCallback(IAsyncResult ar)
         {
@@ -158,12 +159,18 @@ namespace brabevex.Stm32
             int bytes_received;
             try
             {
-                // A return of 0 means the peer closed the stream; nothing is queued and the loop
-                // re-arms only while Connected still reports true.
                 bytes_received = m_tcp_client.GetStream().EndRead(ar);
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
+                return;
+            }
+
+            // A return of 0 means the peer closed the stream. Connected would still report true,
+            // so the client is closed and IsOpen reports the disconnection.
+            if (bytes_received == 0)
+            {
+                m_tcp_client.Close();
                 return;
             }
 

@@ -41,6 +41,7 @@ namespace brabevex.Stm32
 
                 // Instances without a FriendlyName, or whose value is not a string, are skipped.
                 friendly_name = sub_key.GetValue("FriendlyName", "") as string;
+                sub_key.Close();
                 if (string.IsNullOrEmpty(friendly_name))
                 {
                     continue;
@@ -48,6 +49,7 @@ namespace brabevex.Stm32
 
                 friendly_names.Add(friendly_name);
             }
+            key.Close();
 
             friendly_names.Sort();
 
@@ -72,9 +74,9 @@ namespace brabevex.Stm32
 
             foreach (string friendly_name in friendly_names)
             {
-                // Uses the first "COM" in the name, so a description that itself contains "COM"
-                // before the port would yield the wrong substring.
-                com_index = friendly_name.IndexOf("COM");
+                // Uses the last "COM" in the name, so a description that itself contains "COM"
+                // before the port, such as "Virtual COM Port (COM3)", still yields "COM3".
+                com_index = friendly_name.LastIndexOf("COM");
                 if (com_index == -1)
                 {
                     continue;
