@@ -48,9 +48,10 @@ namespace brabevex.Tests
         {
             new IntelHexFile().Write(m_path);
             List<DataChunk> chunks = new IntelHexFile().Read(m_path);
-            Assert.Equal(3000, chunks.Count);
+            // 3000 records of the four 16-byte strings at 0x100 to 0x130 join into 750 chunks.
+            Assert.Equal(750, chunks.Count);
             Assert.All(chunks, c => Assert.Equal(0x100u, c.Address));
-            Assert.Equal("abcdefghijklmnop", Encoding.ASCII.GetString(chunks[0].Data.ToArray()));
+            Assert.Equal("abcdefghijklmnopqrstuvwxyzabcdefghijklmnopqrstuvwxyz123456x78990", Encoding.ASCII.GetString(chunks[0].Data.ToArray()));
         }
 
         [Fact]

@@ -127,9 +127,9 @@ namespace brabevex.SpiMaster {
 
             for (var i = 0; i < changed.Length; i++) {
                 if (changed[i]) {
-                    // The value reported is Levels[i] as read after the lock is released, so a
-                    // later call may already have changed it.
-                    OnLevelChanged(i, Levels[i]);
+                    // The value reported is the level applied under the lock, not Levels[i], which
+                    // a later call may already have changed.
+                    OnLevelChanged(i, new_levels[i]);
                 }
             }
         }

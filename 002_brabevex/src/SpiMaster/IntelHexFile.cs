@@ -185,7 +185,7 @@ namespace brabevex.SpiMaster
                 int num_lines = 3000;
                 for (int i = 0; i <= num_lines - 1; i++)
                 {
-                    int data_str_offset = i % 1;
+                    int data_str_offset = i % data_strings.Length;
                     Record record = new Record();
                     record.Address = (UInt32)(0x100 + ((UInt16)(16 * (data_str_offset))));
                     line =
@@ -209,6 +209,7 @@ namespace brabevex.SpiMaster
 
                     writer.WriteLine(line);
                 }
+                writer.WriteLine(":00000001FF");
             }
 
             finally

@@ -102,7 +102,7 @@ namespace brabevex.SpiMaster
                 // reported below as invalid data.
                 checksum = Convert.ToByte(line.Substring(pos, 2), 16);
             }
-            catch
+            catch (SystemException)
             {
                 ThrowParseException("The line contains invalid data.", line_pos);
                 return null;

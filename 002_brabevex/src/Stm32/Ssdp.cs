@@ -78,15 +78,23 @@ namespace brabevex.Stm32
             // link-local IPv6 source addresses.
             ep_IPv6 = new IPEndPoint(IPAddress.Parse("FF02::C"), 1900);
 
+            // An interface that cannot send the search is skipped, so the others are still
+            // searched and every client is closed below.
             foreach (UdpClient udp_client in clients)
             {
-                if (udp_client.Client.AddressFamily == AddressFamily.InterNetwork)
+                try
                 {
-                    udp_client.Send(send_buffer_IPv4, send_buffer_IPv4.Length, ep_IPv4);
+                    if (udp_client.Client.AddressFamily == AddressFamily.InterNetwork)
+                    {
+                        udp_client.Send(send_buffer_IPv4, send_buffer_IPv4.Length, ep_IPv4);
+                    }
+                    else
+                    {
+                        udp_client.Send(send_buffer_IPv6, send_buffer_IPv6.Length, ep_IPv6);
+                    }
                 }
-                else
+                catch (SocketException)
                 {
-                    udp_client.Send(send_buffer_IPv6, send_buffer_IPv6.Length, ep_IPv6);
                 }
             }
 
