@@ -138,6 +138,9 @@ namespace brabevex.SpiStudio
         {
             set
             {
+                // The earlier device's reports no longer reach this control, and setting the same
+                // device again does not add a second handler.
+                if (m_gpio != null) m_gpio.InputChanged -= this.m_gpio_InputChanged;
                 m_gpio = value;
 
                 // A null Gpio hides all eight pins; handlers then ignore user changes because they
@@ -197,11 +200,12 @@ namespace brabevex.SpiStudio
             lock (m_input_changed_lock)
             {
                 // A newer report overwrites an older unprocessed one; data that is not a level
-                // array is dropped.
-                m_input_changed_data = e.Data as Gpio.Level[];
+                // array is dropped and leaves a pending report in place.
+                Gpio.Level[] data = e.Data as Gpio.Level[];
 
-                if (m_input_changed_data == null) return;
+                if (data == null) return;
 
+                m_input_changed_data = data;
                 m_input_changed_timer.Start();
             }
         }

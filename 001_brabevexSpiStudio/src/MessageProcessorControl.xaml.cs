@@ -62,14 +62,15 @@ namespace brabevex.SpiStudio
         {
             get { return m_msgs.ToArray(); }
 
-            // The list is copied, so the caller's array is not kept. Messages are checked, then
-            // the list and buttons are rebuilt.
+            // The list is copied, so the caller's array is not kept. Messages are checked against
+            // the board, if one is set (else the Board setter checks them), then the list and
+            // buttons are rebuilt.
             set
             {
                 m_msgs.Clear();
                 m_msgs.AddRange(value);
 
-                CheckMessages();
+                if (m_board != null) CheckMessages();
 
                 MessagesToList();
                 EnableDisableGui();
