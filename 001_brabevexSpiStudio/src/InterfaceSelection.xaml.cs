@@ -121,6 +121,9 @@ namespace brabevex.SpiStudio
 
         private void m_bg_worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A failed scan is shown; the list then stays empty and the control disabled.
+            if (e.Error != null)
+                MessageBox.Show(e.Error.Message, "brabevex SPI Studio: Error", MessageBoxButton.OK, MessageBoxImage.Error);
 
             lock (m_lock)
             {

@@ -464,20 +464,33 @@ namespace brabevex.SpiStudio
             m_execute.IsEnabled = true;
             try
             {
-                m_board = new Board(m_interface_selection.SelectedInterface);
+                try
+                {
+                    m_board = new Board(m_interface_selection.SelectedInterface);
+                }
+                catch (FirmwareVersionException f)
+                {
+                    // This either replaces m_board with a board opened after a firmware update or
+                    // rethrows.
+                    WrongFirmwareVersion(f, m_interface_selection.SelectedInterface);
+                }
             }
-            catch (FirmwareVersionException f)
+            catch (Exception ex)
             {
-                // This either replaces m_board with a board opened after a firmware update or
-                // rethrows. Without it, m_board would stay null for the lines below.
-                WrongFirmwareVersion(f, m_interface_selection.SelectedInterface);
+                // A port that is gone or busy, or a refused firmware: the error is shown and
+                // everything that needs a board is disabled again, with m_board null.
+                ShowError(ex);
+                foreach (UIElement element in new UIElement[] { m_mi_file_open, m_mi_file_save, m_mi_file_save_as, m_mi_options_config, m_gpio, m_spi, m_spi_flash, m_voltages, m_execute })
+                    element.IsEnabled = false;
+                return;
             }
             m_gpio.Gpio = m_board.Gpio;
             m_spi.SpiMaster = m_board.SpiMaster;
             m_spi_flash.Board = m_board;
             m_voltages.Board = m_board;
             m_execute.Board = m_board;
-            // This subscribes again each time a new board is opened.
+            // Removed first, so opening another board does not subscribe a second time.
+            m_spi_flash.Progress -= SpiFlash_ProgressChanged;
             m_spi_flash.Progress += SpiFlash_ProgressChanged;
         }
 
@@ -524,12 +537,18 @@ namespace brabevex.SpiStudio
                 if ((init_loaded == 0) && (System.IO.File.Exists("p:\\jp\\I2cStudio30\\doc\\spistudio\\SpiConfig.xml"))) 
                 {
                     m_config_file_name = "p:\\jp\\I2cStudio30\\doc\\spistudio\\SpiConfig.xml";
-                    // LoadConfiguration is not wrapped here, so a bad file throws from the timer
-                    // tick.
-                    LoadConfiguration();
-                    m_gpio.InitConfig();
-                    m_spi.InitConfig();
-                    m_spi_flash.InitConfig();
+                    // A bad file is reported as in File > Open, not thrown from the timer tick.
+                    try
+                    {
+                        LoadConfiguration();
+                        m_gpio.InitConfig();
+                        m_spi.InitConfig();
+                        m_spi_flash.InitConfig();
+                    }
+                    catch (Exception ex)
+                    {
+                        ShowError(ex);
+                    }
                 }
                 init_loaded--;
             }
