@@ -43,6 +43,8 @@ namespace brabevex.SpiStudio
             // GpioLevel i and Message.Levels[i] stay joined: a level chosen in the control is
             // written to the message.
             GpioLevel.Join(m_gpios, () => Message.Levels);
+            // Each control edits a message of its own until one is assigned.
+            Message = new MessageGpioInputWait();
         }
 
         /// <summary>
@@ -119,7 +121,7 @@ namespace brabevex.SpiStudio
         public static readonly DependencyProperty MessageProperty =
             DependencyProperty.Register("Message", typeof(MessageGpioInputWait), typeof(MessageGpioInputWaitControl),
                 new FrameworkPropertyMetadata(
-                new MessageGpioInputWait(),
+                null,
                 new PropertyChangedCallback(OnMessagePropertyChanged)));
 
 

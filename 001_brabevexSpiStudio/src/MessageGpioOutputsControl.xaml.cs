@@ -37,6 +37,8 @@ namespace brabevex.SpiStudio
 			// GpioLevel i and Message.Levels[i] stay joined: a level chosen in the control is
 			// written to the message.
 			GpioLevel.Join(m_gpios, () => this.Message.Levels);
+			// Each control edits a message of its own until one is assigned.
+			this.Message = new MessageGpioOutputs();
 		}
 
 		public brabevex.SpiMaster.Gpio Gpio
@@ -115,7 +117,7 @@ namespace brabevex.SpiStudio
 				"Message",
 				typeof(MessageGpioOutputs),
 				typeof(MessageGpioOutputsControl),
-				new FrameworkPropertyMetadata(new MessageGpioOutputs(), new PropertyChangedCallback(OnMessagePropertyChanged))
+				new FrameworkPropertyMetadata(null, new PropertyChangedCallback(OnMessagePropertyChanged))
 			);
 
 		private static void OnMessagePropertyChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)

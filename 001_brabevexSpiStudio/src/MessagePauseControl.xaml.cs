@@ -10,10 +10,9 @@ namespace brabevex.SpiStudio
     public partial class MessagePauseControl : UserControl
     {
         /// <summary>
-        /// This default MessagePause is created once and shared by every control whose Message is
-        /// never set.
+        /// Each control sets a MessagePause of its own in its constructor, so none shares one.
         /// </summary>
-        public static readonly DependencyProperty MessageProperty = DependencyProperty.Register("Message", typeof(MessagePause), typeof(MessagePauseControl), new FrameworkPropertyMetadata(new MessagePause()));
+        public static readonly DependencyProperty MessageProperty = DependencyProperty.Register("Message", typeof(MessagePause), typeof(MessagePauseControl), new FrameworkPropertyMetadata(null));
         public MessagePause Message
         {
             // Bindings call GetValue and SetValue directly, so logic added to this wrapper won't
@@ -25,6 +24,7 @@ namespace brabevex.SpiStudio
         public MessagePauseControl()
         {
             InitializeComponent();
+            Message = new MessagePause();
         }
     }
 }

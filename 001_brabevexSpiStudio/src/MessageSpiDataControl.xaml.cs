@@ -25,6 +25,8 @@ namespace brabevex.SpiStudio
         {
             m_gpio_cnt = 0;
             InitializeComponent();
+            // Each control edits a message of its own until one is assigned.
+            Message = new MessageSpiDataTxRx();
         }
 
         /// <summary>
@@ -93,7 +95,7 @@ namespace brabevex.SpiStudio
         /// Identifies the <c>Message</c> dependency property.
         /// </summary>
         public static readonly DependencyProperty MessageProperty = DependencyProperty.Register(
-        "Message", typeof(MessageSpiDataTxRx), typeof(MessageSpiDataControl), new FrameworkPropertyMetadata(new MessageSpiDataTxRx(), OnMessagePropertyChanged));
+        "Message", typeof(MessageSpiDataTxRx), typeof(MessageSpiDataControl), new FrameworkPropertyMetadata(null, OnMessagePropertyChanged));
 
         /// <summary>
         /// Gets or sets the <see cref="MessageSpiDataTxRx"/> object to be edited in this control.
