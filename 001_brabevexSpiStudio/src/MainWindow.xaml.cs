@@ -439,8 +439,31 @@ namespace brabevex.SpiStudio
                 m_board.Dispose();
                 m_board = null;
             }
-            // With no interface, everything that needs a board is disabled and m_board stays null.
-            if (string.IsNullOrEmpty(m_interface_selection.SelectedInterface))
+            // A port that is gone or busy, or a refused firmware, is reported and leaves m_board
+            // null.
+            if (!string.IsNullOrEmpty(m_interface_selection.SelectedInterface))
+            {
+                try
+                {
+                    try
+                    {
+                        m_board = new Board(m_interface_selection.SelectedInterface);
+                    }
+                    catch (FirmwareVersionException f)
+                    {
+                        // This either replaces m_board with a board opened after a firmware update
+                        // or rethrows.
+                        WrongFirmwareVersion(f, m_interface_selection.SelectedInterface);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ShowError(ex);
+                }
+            }
+            // With no interface or no board opened, everything that needs a board is disabled and
+            // m_board stays null.
+            if (m_board == null)
             {
                 m_mi_file_open.IsEnabled = false;
                 m_mi_file_save.IsEnabled = false;
@@ -462,28 +485,6 @@ namespace brabevex.SpiStudio
             m_spi_flash.IsEnabled = true;
             m_voltages.IsEnabled = true;
             m_execute.IsEnabled = true;
-            try
-            {
-                try
-                {
-                    m_board = new Board(m_interface_selection.SelectedInterface);
-                }
-                catch (FirmwareVersionException f)
-                {
-                    // This either replaces m_board with a board opened after a firmware update or
-                    // rethrows.
-                    WrongFirmwareVersion(f, m_interface_selection.SelectedInterface);
-                }
-            }
-            catch (Exception ex)
-            {
-                // A port that is gone or busy, or a refused firmware: the error is shown and
-                // everything that needs a board is disabled again, with m_board null.
-                ShowError(ex);
-                foreach (UIElement element in new UIElement[] { m_mi_file_open, m_mi_file_save, m_mi_file_save_as, m_mi_options_config, m_gpio, m_spi, m_spi_flash, m_voltages, m_execute })
-                    element.IsEnabled = false;
-                return;
-            }
             m_gpio.Gpio = m_board.Gpio;
             m_spi.SpiMaster = m_board.SpiMaster;
             m_spi_flash.Board = m_board;
