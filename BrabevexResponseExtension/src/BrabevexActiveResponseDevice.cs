@@ -134,9 +134,9 @@ namespace BrabevexResponseExtension
             try
             {
                 if (count > 0)
-                    positions[0] = (double)m_board.VoltageAdc1 / 5000.0;
+                    positions[0] = m_board.VoltageAdc1 / 5000.0;
                 if (count > 1)
-                    positions[1] = (double)m_board.VoltageAdc2 / 5000.0;
+                    positions[1] = m_board.VoltageAdc2 / 5000.0;
                 // Only two axes exist, so a larger request is trimmed to 2; a count of 0 or 1 is
                 // left as passed.
                 if (count > 2)

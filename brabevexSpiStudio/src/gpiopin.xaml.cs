@@ -167,7 +167,7 @@ namespace brabevex.SpiStudio
 
         public static readonly DependencyProperty LevelProperty =
                                     DependencyProperty.Register("Level", typeof(Level), typeof(GpioPin),
-                                            new FrameworkPropertyMetadata(OnLevelPropertyChanged, OnLevelCoereValue));
+                                            new FrameworkPropertyMetadata(OnLevelPropertyChanged, OnLevelCoerceValue));
 
         /// <summary>
         /// This is the same round trip as for Direction: the combo box handler writes back an equal
@@ -190,7 +190,7 @@ namespace brabevex.SpiStudio
         /// DONT_CARE has no entry in the level box, so it is stored as HIGH. Because of this, Level
         /// never holds DONT_CARE.
         /// </summary>
-        private static object OnLevelCoereValue(DependencyObject source, object value)
+        private static object OnLevelCoerceValue(DependencyObject source, object value)
         {
             Gpio.Level level = (Gpio.Level)value;
 

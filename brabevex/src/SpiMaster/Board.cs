@@ -62,12 +62,12 @@ namespace brabevex.SpiMaster
         UInt64 m_device_snr;
 
         UInt16 m_voltage_vcc;
-        UInt16 m_voltage_scl;
-        UInt16 m_voltage_sda;
+        UInt16 m_voltage_adc1;
+        UInt16 m_voltage_adc2;
 
         UInt16 m_voltage_reported_vcc;
-        UInt16 m_voltage_reported_scl;
-        UInt16 m_voltage_reported_sda;
+        UInt16 m_voltage_reported_adc1;
+        UInt16 m_voltage_reported_adc2;
         UInt16 m_voltages_changed_threshold;
 
         int m_async_pause_cnt;
@@ -351,23 +351,23 @@ namespace brabevex.SpiMaster
                             if (msg.m_error == ErrorCode.OK && msg.m_data.Length == 6)
                             {
                                 m_voltage_vcc = msg.GetData_16(0);
-                                m_voltage_scl = msg.GetData_16(2);
-                                m_voltage_sda = msg.GetData_16(4);
+                                m_voltage_adc1 = msg.GetData_16(2);
+                                m_voltage_adc2 = msg.GetData_16(4);
                                 // The UInt16 operands are promoted to int, so the difference can
                                 // be negative and Math.Abs gives the distance. With threshold 50
                                 // and 3300 last reported, a new 3340 raises nothing and 3351
                                 // raises the event. The reported values start at 0, so the first
                                 // report with any value above the threshold fires.
                                 if (Math.Abs(m_voltage_vcc - m_voltage_reported_vcc) > m_voltages_changed_threshold
-                                    || Math.Abs(m_voltage_scl - m_voltage_reported_scl) > m_voltages_changed_threshold
-                                    || Math.Abs(m_voltage_sda - m_voltage_reported_sda) > m_voltages_changed_threshold)
+                                    || Math.Abs(m_voltage_adc1 - m_voltage_reported_adc1) > m_voltages_changed_threshold
+                                    || Math.Abs(m_voltage_adc2 - m_voltage_reported_adc2) > m_voltages_changed_threshold)
                                 {
                                     // Only here do the reported values move, so small drifts add
                                     // up until they exceed the threshold against the last reported
                                     // reading.
                                     m_voltage_reported_vcc = m_voltage_vcc;
-                                    m_voltage_reported_scl = m_voltage_scl;
-                                    m_voltage_reported_sda = m_voltage_sda;
+                                    m_voltage_reported_adc1 = m_voltage_adc1;
+                                    m_voltage_reported_adc2 = m_voltage_adc2;
                                     handler = VoltagesChanged;
                                 }
                             }
@@ -892,12 +892,12 @@ namespace brabevex.SpiMaster
         /// <summary>
         /// ADC-1 input voltage at device connector [mV].
         /// </summary>
-        public UInt16 VoltageAdc1 { get { return m_voltage_scl; } }
+        public UInt16 VoltageAdc1 { get { return m_voltage_adc1; } }
 
         /// <summary>
         /// ADC-2 input voltage at device connector [mV].
         /// </summary>
-        public UInt16 VoltageAdc2 { get { return m_voltage_sda; } }
+        public UInt16 VoltageAdc2 { get { return m_voltage_adc2; } }
 
         /// <summary>
         /// Only if voltage changes at least4 this value, the event is fired.

@@ -22,7 +22,7 @@ namespace brabevex.SpiMaster
         /// <summary>
         /// Manufacturer and Device information of the board to execute the message.
         /// </summary>
-        FlashManufacturerInfo m_flash_manufacter_info;
+        FlashManufacturerInfo m_flash_manufacturer_info;
 
         /// <summary>
         /// List of data already loaded, which is expected to be converted to page messages.
@@ -195,8 +195,8 @@ namespace brabevex.SpiMaster
             // Frame layout is the command byte, then AddressLength address bytes (most significant
             // first), then the payload. For example, with a 3-byte address, 0x012345 is sent as 01
             // 23 45 and the data starts at index 4.
-            msg.TxData = new byte[data.Data.Count + m_flash_manufacter_info.AddressLength + 1];
-            if (m_flash_manufacter_info.AddressLength == 0x03)
+            msg.TxData = new byte[data.Data.Count + m_flash_manufacturer_info.AddressLength + 1];
+            if (m_flash_manufacturer_info.AddressLength == 0x03)
             {
                 msg.TxData[0] = m_flash_device_info.CmdPageProgram;
                 // WIDTH_LOG is 16 and is used here as the shift for the third-from-last address
@@ -224,11 +224,11 @@ namespace brabevex.SpiMaster
         {
             MessageProcessor.MessageSpiDataTx msg = new MessageProcessor.MessageSpiDataTx();
             msg.ChipSelect = m_chip_select;
-            msg.TxData = new byte[m_flash_manufacter_info.AddressLength + 1];
+            msg.TxData = new byte[m_flash_manufacturer_info.AddressLength + 1];
 
             // The erase opcode depends on the address width: 0xD8 is used with a 3-byte address
             // and 0xDC otherwise. Each call erases the block starting at the given address.
-            if (m_flash_manufacter_info.AddressLength == 0x03)
+            if (m_flash_manufacturer_info.AddressLength == 0x03)
             {
                 msg.TxData[0] = (byte)0xD8;
                 msg.TxData[1] = (byte)((address >> WIDTH_LOG) & 0xff);
@@ -279,8 +279,8 @@ namespace brabevex.SpiMaster
             // The buffer is sized for command, address and count bytes, so the reply is the same
             // length. The read data then starts at index AddressLength + 1, which is why
             // VerifyData, VerifyLogData and ShowLogData skip that many leading bytes.
-            msg.TxData = new byte[count + m_flash_manufacter_info.AddressLength + 1];
-            if (m_flash_manufacter_info.AddressLength == 0x03)
+            msg.TxData = new byte[count + m_flash_manufacturer_info.AddressLength + 1];
+            if (m_flash_manufacturer_info.AddressLength == 0x03)
             {
                 msg.TxData[0] = m_flash_device_info.CmdRead;
                 msg.TxData[1] = (byte)((address >> WIDTH_LOG) & 0xff);
@@ -358,7 +358,7 @@ namespace brabevex.SpiMaster
 
             // These fields are replaced even when detection fails. A null device then makes Image,
             // Program, Verify, ChipErase and ReadAll throw until a chip is detected.
-            m_flash_manufacter_info = manufacturer_info;
+            m_flash_manufacturer_info = manufacturer_info;
             m_flash_device_info = device_info;
 
             if (m_flash_device_info != null)
@@ -378,18 +378,18 @@ namespace brabevex.SpiMaster
                 }
 
                 // For reading all data in the device
-                AddRead(m_msgs_read_all, 0x00000000, (int)m_flash_device_info.MemorySize);
+                AddRead(m_msgs_read_all, 0x00000000, m_flash_device_info.MemorySize);
                 AddRead(m_msgs_read_first, 0x00000000, 0x20000);
             }
             // An unknown manufacturer or device returns a descriptive string with the raw ID bytes
             // instead of throwing.
-            if (m_flash_manufacter_info==null)
+            if (m_flash_manufacturer_info==null)
             {
                 return string.Format("Unknown ({0}): Unknown ({1:x2} {2:x2} {3:x2})", flash_id[1], flash_id[2], flash_id[3], flash_id[4]);
             }
             if (m_flash_device_info==null)
             {
-                return string.Format("{0}: Unknown ({1:x2} {2:x2} {3:x2})", m_flash_manufacter_info.Name, flash_id[2], flash_id[3], flash_id[4]);
+                return string.Format("{0}: Unknown ({1:x2} {2:x2} {3:x2})", m_flash_manufacturer_info.Name, flash_id[2], flash_id[3], flash_id[4]);
             }
             byte[] bs = new byte[10];
 
@@ -400,7 +400,7 @@ namespace brabevex.SpiMaster
             bs = new Byte[] { 0xB9, 0x80 };
             m_board.SpiMaster.TransferDataTx(bs, SpiMaster.BitOrder.MSB_FIRST, m_chip_select);
 
-            return String.Format("{0}: {1}", m_flash_manufacter_info.Name, m_flash_device_info.Name);
+            return String.Format("{0}: {1}", m_flash_manufacturer_info.Name, m_flash_device_info.Name);
         }
 
         /// <summary>
@@ -632,11 +632,11 @@ namespace brabevex.SpiMaster
                         // The reply echoes the command and address positions first, so byte n of
                         // the chunk is at RxData[n + AddressLength + 1]. With a 3-byte address,
                         // byte 0 is at index 4.
-                        if (msg.RxData[byteNum + m_flash_manufacter_info.AddressLength + 1] != data.Data[byteNum])
+                        if (msg.RxData[byteNum + m_flash_manufacturer_info.AddressLength + 1] != data.Data[byteNum])
                         {
                             returnVal = false;
                         }
-                        deviceStr = deviceStr + msg.RxData[byteNum + m_flash_manufacter_info.AddressLength + 1].ToString("X02") + " ";
+                        deviceStr = deviceStr + msg.RxData[byteNum + m_flash_manufacturer_info.AddressLength + 1].ToString("X02") + " ";
                         messageStr = messageStr + data.Data[byteNum].ToString("X02") + " ";
 
                         // A row is flushed after every 16th byte, and the row address advances by
@@ -691,7 +691,7 @@ namespace brabevex.SpiMaster
 
                 // The dump skips the command and address echo. Row offsets count from the first
                 // data byte, not from the device address.
-                for (int num = m_flash_manufacter_info.AddressLength + 1; num <= RxData.Length - 1; num++)
+                for (int num = m_flash_manufacturer_info.AddressLength + 1; num <= RxData.Length - 1; num++)
                 {
                     if (opCount % WIDTH_LOG == 0)
                     {
@@ -733,7 +733,7 @@ namespace brabevex.SpiMaster
                 MessageProcessor.MessageSpiDataTxRx msg = (MessageProcessor.MessageSpiDataTxRx)m_msgs_verify[num];
                 for (int byteNum = 0; byteNum < data.Data.Count; byteNum++)
                 {
-                    if (msg.RxData[byteNum + m_flash_manufacter_info.AddressLength + 1] != data.Data[byteNum])
+                    if (msg.RxData[byteNum + m_flash_manufacturer_info.AddressLength + 1] != data.Data[byteNum])
                     {
                         returnValue = false;
                         return returnValue;

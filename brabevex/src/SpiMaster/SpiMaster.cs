@@ -249,8 +249,8 @@ namespace brabevex.SpiMaster {
             Board.ReplyMessage reply = this.m_board.SendReceiveMessage( Command.GET_SPI_INFO, new byte[0], 1, int.MaxValue );
             // The length must be exactly 1 + 4 × count; for example, a count of 3 requires 13
             // bytes.
-            if ( (int)reply.m_data[0] * 4 + 1 != reply.m_data.Length )
-                throw new Exception( string.Format( "Reply received from {0} is invalid.", "SPI Master" ) );
+            if ( reply.m_data[0] * 4 + 1 != reply.m_data.Length )
+                throw new Exception( string.Format( "Reply received from {0} is invalid.", Board.DEVICE_NAME ) );
 
             // Bitrates keep the order in which the device reported them.
             this.m_spi_allowed_bitrates = new uint[reply.m_data[0]];
